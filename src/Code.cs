@@ -16,7 +16,7 @@ namespace ImlxCioConverter
 		public string UnicodeCode{ get; set; }
 	}
 
-	public sealed class CodeMap : CsvClassMap<Code>
+	public sealed class CodeMap : ClassMap<Code>
 	{
 		public CodeMap ()
 		{
