@@ -18,11 +18,12 @@ namespace ImlxCioConverter
         public static string convert(string mathml)
         {
             // Every "&" is escaped as "%26" so that entity names in the markup survive
-            // XDocument.Parse without being resolved. The MathML default namespace is stripped, so
-            // most later lookups can match elements by their bare names.
+            // XDocument.Parse without being resolved, and turned back into "&" on return. The
+            // MathML default namespace is stripped, so most later lookups can match elements by
+            // their bare names.
             var doc = XDocument.Parse(mathml.Replace("&", "%26").Replace(" xmlns=\"http://www.w3.org/1998/Math/MathML\"", string.Empty));
             convert(doc);
-            return doc.ToString();
+            return doc.ToString().Replace("%26", "&");
         }
 
         /// <summary>

@@ -445,16 +445,16 @@ namespace ImlxCioConverter
         foreach (var tag in tags.ToList())
         {
           // Only elements with a single text child of two or more characters are split; "ab"
-          // becomes two "c" children "a" and "b".
+          // becomes two "c" children "a" and "b", and a reference held as "%26lt;" stays one "c".
           if (tag.Nodes().Count() != 1) continue;
           if (tag.Nodes().First().NodeType != System.Xml.XmlNodeType.Text) continue;
           if (tag.Value.Length < 2) continue;
           string saveText = tag.Value;
           tag.Value = string.Empty;
-          foreach (char c in saveText)
+          foreach (string c in System.Text.RegularExpressions.Regex.Matches(saveText, "%26#?\\w+;|.", System.Text.RegularExpressions.RegexOptions.Singleline).Select(m => m.Value))
           {
             XElement newNode = new XElement(tagInfo[2], c);
-            if (c == ' ')
+            if (c == " ")
             {
               // A space becomes a non-breaking space entity, written with "%26" so it reaches the
               // output as "&amp;nbsp;".
