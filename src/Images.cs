@@ -124,7 +124,7 @@ namespace ImlxCioConverter
 					// The side file stores a full data URI, so integlateImages strips everything
 					// up to "base64," when it writes the body back.
 					body = "data:image/" + format + ";base64," + src;
-					if (format == "image/jpeg" && body.Substring(body.Length - 2) == "A=")
+					if (format == "jpeg" && body.Substring(body.Length - 2) == "A=")
 					{
 						body = body.Substring(0, body.Length - 2);
 					}

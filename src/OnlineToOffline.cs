@@ -122,6 +122,7 @@ namespace ImlxCioConverter
         // documentタグのプロパティをheadへ移動
         public static void documentPropertyToHead(XDocument doc)
         {
+            tempData.Clear();
             if (!doc.Descendants("document_property").Any())
             {
                 return;
@@ -199,8 +200,8 @@ namespace ImlxCioConverter
             string fontFace = null;
             string fontSize = null;
             // When document_property is gone, the font values come from tempData, which
-            // documentPropertyToHead fills; this relies on that step having run first. tempData is
-            // static, so a value from an earlier document is reused when the current one has none.
+            // documentPropertyToHead clears and fills; this relies on that step having run first,
+            // so a document without a font gets the defaults below.
             if (properties.Count() > 0)
             {
                 fontFace = doc.Descendants("font_family").First().Value;
@@ -814,12 +815,12 @@ namespace ImlxCioConverter
                 if (image.Attribute("data") != null)
                 {
                     var base64 = ((string)image.Attribute("data")).Replace("#xA;", String.Empty);
-                    // A data URI "data:image/png;base64,AAAA" gives mime "png;" after the prefix
-                    // is stripped, which matches no case and falls back to "jpg"; IndexOf
+                    // A data URI "data:image/png;base64,AAAA" gives mime "png" once the prefix
+                    // and the ";" are stripped; an unknown type falls back to "jpg", and IndexOf
                     // returning -1 would make Substring throw.
                     var imgIndex = base64.IndexOf("base64,");
                     pic.Value = base64.Substring(imgIndex + 7);
-                    var mime = base64.Substring(0, imgIndex).Replace("data:image/", String.Empty);
+                    var mime = base64.Substring(0, imgIndex).Replace("data:image/", String.Empty).TrimEnd(';');
                     string ext;
                     switch (mime)
                     {
@@ -880,8 +881,8 @@ namespace ImlxCioConverter
 
         }
         /// <summary>
-        /// This is static shared state that is never cleared, so concurrent or consecutive
-        /// conversions can see each other's font values.
+        /// This is static shared state, cleared by documentPropertyToHead at the start of each
+        /// conversion, so only concurrent conversions can see each other's font values.
         /// </summary>
         public static Hashtable tempData = new Hashtable();
     }
