@@ -14,7 +14,7 @@ namespace ImlxCioConverter
 
         public CodeData(string path)
         {
-            TextReader reader = File.OpenText(path);
+            using TextReader reader = File.OpenText(path);
             CsvReader csv = new CsvReader(reader);
             csv.Configuration.RegisterClassMap<CodeMap>();
             // ToList reads all records at once, so the table is held in memory and later lookups

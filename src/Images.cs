@@ -94,8 +94,8 @@ namespace ImlxCioConverter
 				if (image.Name == "cimg") {
 					// For cimg the data attribute already holds a data URI, and its format is the
 					// text between "data:image/" and "base64,". For "data:image/png;base64,..."
-					// that gives "png;".
-					var data = ((string)image.Attribute("data")).Replace("#xA;",string.Empty);
+					// that gives "png;". Line breaks, held as "%26#xA;", are removed.
+					var data = ((string)image.Attribute("data")).Replace("%26#xA;",string.Empty);
 					var last = data.IndexOf("base64,");
 					format = data.Substring(0 , last).Replace("data:image/", string.Empty);
 					body = data;

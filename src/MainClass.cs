@@ -42,6 +42,7 @@ namespace ImlxCioConverter
 
 			// Convert input data from file
 			string inputFormat= inputStream.ReadToEnd ();
+			inputStream.Close ();
 			string resultEncoded = string.Empty;
 			// The output path keeps the input's directory and base name, and the new extension is
 			// appended to it below.
@@ -49,13 +50,13 @@ namespace ImlxCioConverter
 
 			string stockedNumber = string.Empty;
 
-			// Matching is by substring, so a name like "a.imlx.xml" is checked for ".imlx" first
-			// and goes the offline-to-online way.
-			if (inputFilePath.Contains (".imlx")) {
+			// The last extension decides, so "a.imlx.xml" goes the online-to-offline way and its
+			// output path never equals the input path.
+			if (inputFilePath.EndsWith (".imlx")) {
 				resultEncoded = OfflineToOnline.convert (inputFormat, false, out stockedNumber, true);
 				outputFilePath += ".xml";
 			}
-			else if (inputFilePath.Contains (".xml")) {
+			else if (inputFilePath.EndsWith (".xml")) {
 				// stockedNumber is still empty here, because only the other branch fills it.
 				resultEncoded = OnlineToOffline.convert (inputFormat, false, stockedNumber, true);
 				outputFilePath += ".imlx";

@@ -254,7 +254,7 @@ namespace ImlxCioConverter
                         var c = c1.ToString();
                         var variable = new XElement("munit");
                         var s1 = CodeData.Instance().imlNodataionWithMathml(c, null);
-                        if (s1 == string.Empty)
+                        if (s1 != string.Empty)
                         {
                             variable.Value = s1;
                             variable.SetAttributeValue("entity", 1);
@@ -267,9 +267,7 @@ namespace ImlxCioConverter
                         cont.Add(variable);
                     }
                     munit.ReplaceWith(cont.Elements());
-                    // This returns after the first element that is split. Any remaining elements
-                    // of this tag stay unconverted in this call.
-                    return;
+                    continue;
                 }
                 else
                 {
@@ -296,11 +294,8 @@ namespace ImlxCioConverter
 
             foreach (var frac in fracs.ToList())
             {
-                // The "g" children are taken from all the "frac" elements in the document, not
-                // only the current one. With two or more fractions, each one takes the numerator
-                // and denominator of the first fraction. The first "g" is the upper part and the
-                // second is the lower part.
-                var upperlowers = fracs.Elements().Where(tag => tag.Name == "g");
+                // The first "g" is the upper part and the second is the lower part.
+                var upperlowers = frac.Elements().Where(tag => tag.Name == "g");
 
                 var upper = upperlowers.ElementAt(0).Elements().Where(e => e.Name != "br");
                 var lower = upperlowers.ElementAt(1).Elements().Where(e => e.Name != "br");
@@ -446,7 +441,7 @@ namespace ImlxCioConverter
                     word = subscript.Elements("mrow").Last();
                 }
                 var match = word.PreviousNode as XElement;
-                if (match != null && match.Name.ToString().Equals("mrow")) {
+                if (match != null && match.Name.LocalName.Equals("mrow")) {
                     match = match.Elements().FirstOrDefault();
                 }
                 if (match == null) {
@@ -888,10 +883,9 @@ namespace ImlxCioConverter
 
         public static void replace_chem_posattributes(XDocument doc)
         {
-            // This matches any "cn" whose text contains "o-", "m-" or "p-" anywhere, not only at
-            // the start. It keeps only the first character and a hyphen unit, and the rest of the
-            // text is dropped.
-            var cns = doc.Descendants("cn").Where(tag => tag.Value.IndexOf("o-") > -1 || tag.Value.IndexOf("m-") > -1 || tag.Value.IndexOf("p-") > -1);
+            // This matches a "cn" whose text is exactly "o-", "m-" or "p-" and splits it into the
+            // letter and a hyphen unit.
+            var cns = doc.Descendants("cn").Where(tag => tag.Value == "o-" || tag.Value == "m-" || tag.Value == "p-");
             foreach (var cn in cns.ToList())
             {
                 var ret = new XElement("temp");

@@ -90,15 +90,15 @@ namespace ImlxCioConverter
         {
 
             // Every span under a block is replaced by its child elements, and any bare text
-            // directly inside a span is dropped. Nested spans are handled because the snapshot is
-            // taken before any replacement and each span is moved whole.
+            // directly inside a span is dropped. Spans are taken in reverse document order, so an
+            // inner span is unwrapped before the outer span moves its children.
             IEnumerable<XElement> list = doc.Descendants("mblock");
             foreach (XElement imageBlock in list.ToList())
             {
                 //mblock配下の全てのspanに対して実行
 
                 IEnumerable<XElement> spans = imageBlock.Descendants("span");
-                foreach (XElement span in spans.ToList())
+                foreach (XElement span in spans.Reverse().ToList())
                 {
                     span.ReplaceWith(span.Elements());
                 }
@@ -408,9 +408,9 @@ namespace ImlxCioConverter
                 pre_g_rigth.SetAttributeValue("index", 2);
 
                 pre_g_up.Add(currentBlockTypeLink.Nodes());
-                // The subscript is looked up among all descendants, but the superscript only among
-                // direct children. Indexes 1 and 2 hold rsub and rsup in that order.
-                XElement downscript = parentElement.Descendants("mlink").FirstOrDefault((tag) => ((String)tag.Attribute("type") == "rsub"));
+                // The scripts are looked up among direct children. Indexes 1 and 2 hold rsub and
+                // rsup in that order.
+                XElement downscript = parentElement.Elements("mlink").FirstOrDefault((tag) => ((String)tag.Attribute("type") == "rsub"));
                 XElement upscript = parentElement.Elements("mlink").FirstOrDefault((tag) => ((String)tag.Attribute("type") == "rsup"));
                 if (downscript != null)
                 {
@@ -462,7 +462,7 @@ namespace ImlxCioConverter
                 // passes.
                 gup.Add(new XElement("br"));
 
-                XElement downscript = parentElement.Descendants("mlink").FirstOrDefault((tag) => ((String)tag.Attribute("type") == "rsub"));
+                XElement downscript = parentElement.Elements("mlink").FirstOrDefault((tag) => ((String)tag.Attribute("type") == "rsub"));
 
                 XElement upscript = parentElement.Elements("mlink").FirstOrDefault((tag) => ((String)tag.Attribute("type") == "rsup"));
 
@@ -1019,12 +1019,12 @@ namespace ImlxCioConverter
         /// <param name="doc"></param>
         public static void replace_chem_posattributes(XDocument doc)
         {
-            // The query is lazy, but the loop only replaces matched units and removes their
-            // following siblings. It never adds new matches.
+            // The matches are listed before the loop, because replacing a unit detaches it and a
+            // lazy query would stop there.
             IEnumerable<XElement> tags = doc.Descendants("mblock").Where((tag) => (String)tag.Attribute("type") == "chemical")
                 .Descendants("munit").Where((tag) => (tag.Value == "o" || tag.Value == "m" || tag.Value == "p"));
 
-            foreach (XElement currentElement in tags)
+            foreach (XElement currentElement in tags.ToList())
             {
                 // The hyphen is looked for in the parent's next sibling, not the unit's own
                 // sibling. A unit with no parent throws here.

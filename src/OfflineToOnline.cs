@@ -71,8 +71,7 @@ namespace ImlxCioConverter
     {
       XDocument xDoc = XDocument.Parse(document.Replace("&", "%26"));
       XDocument x2 = splitAnimations(xDoc);
-      // Unlike the other outputs, this string keeps "%26" as it is.
-      animeString = x2.ToString();
+      animeString = x2.ToString().Replace("%26","&");
       return xDoc.ToString().Replace("%26","&");
     }
 
@@ -622,6 +621,8 @@ namespace ImlxCioConverter
           anime_id = new XElement("used_anime_id");
           properties.Add(anime_id);
         }
+        // A later pass that finds only converted animations keeps the id stored by the first.
+        else if (dataId == 0 && doc.Descendants("ianimation").Any()) continue;
         // Stores the last id given out, so with no animations it is "-1".
         anime_id.Value = (dataId-1).ToString();
       }
@@ -784,7 +785,7 @@ namespace ImlxCioConverter
         XElement newTag = new XElement("deco");
         XElement newInnerTag = new XElement("g");
         newInnerTag.SetAttributeValue("nt", (string)tag.Attribute("nt"));
-        newInnerTag.Add(targetTag.Nodes());
+        newInnerTag.Add(tag.Nodes());
 
         // An unlisted style makes FirstOrDefault return null, so indexing it throws.
         string bordertype = PatchClass.BOX_STYLES.FirstOrDefault(row => row[0] == style)[1];

@@ -122,7 +122,7 @@ namespace ImlxCioConverter
         // documentタグのプロパティをheadへ移動
         public static void documentPropertyToHead(XDocument doc)
         {
-            tempData.Clear();
+            tempData = new Hashtable();
             if (!doc.Descendants("document_property").Any())
             {
                 return;
@@ -200,8 +200,8 @@ namespace ImlxCioConverter
             string fontFace = null;
             string fontSize = null;
             // When document_property is gone, the font values come from tempData, which
-            // documentPropertyToHead clears and fills; this relies on that step having run first,
-            // so a document without a font gets the defaults below.
+            // documentPropertyToHead makes anew and fills; this relies on that step having run
+            // first, so a document without a font gets the defaults below.
             if (properties.Count() > 0)
             {
                 fontFace = doc.Descendants("font_family").First().Value;
@@ -504,8 +504,7 @@ namespace ImlxCioConverter
                 var rbEl = new XElement("rb");
                 var rtEl = new XElement("rt", (string)rubyTag.Attribute("ruby"));
                 rbEl.Add(rubyTag.Element("g").Nodes());
-                // Last() throws when the ruby base has no child elements.
-                if (rbEl.Elements().Last().Name == "br")
+                if (rbEl.Elements().Any() && rbEl.Elements().Last().Name == "br")
                 {
                     rbEl.Elements().Last().Remove();
                 }
@@ -528,7 +527,7 @@ namespace ImlxCioConverter
                 var style = PatchClass.BOX_STYLES.FirstOrDefault(row => row[1] == (string)decobox.Attribute("bordertype"))[0];
                 var newEl = new XElement("box");
                 var gEl = decobox.Element("g");
-                if (gEl.Elements().Last().Name == "br")
+                if (gEl.Elements().Any() && gEl.Elements().Last().Name == "br")
                 {
                     gEl.Elements().Last().Remove();
                 }
@@ -656,7 +655,7 @@ namespace ImlxCioConverter
                     var cell = new XElement("cell");
                     var p = new XElement("p");
                     p.Add(ctd.Nodes());
-                    if (p.Elements().Last().Name == "br")
+                    if (p.Elements().Any() && p.Elements().Last().Name == "br")
                     {
                         p.Elements().Last().Remove();
                     }
@@ -729,7 +728,13 @@ namespace ImlxCioConverter
             foreach (var animatedImage in animatedImages.ToList())// Listは追加部分を巻き込んでループしないように追加
             {
                 // ianimationに吸収
-                var animation = animatedImage.ElementsAfterSelf("ianimation").First();
+                var animation = animatedImage.ElementsAfterSelf("ianimation").FirstOrDefault();
+                // An image with no animation after it stays as a plain image for convertImage.
+                if (animation == null)
+                {
+                    animatedImage.SetAttributeValue("animeDataId", null);
+                    continue;
+                }
                 animation.SetAttributeValue("width", (string)animatedImage.Attribute("width"));
                 animation.SetAttributeValue("height", (string)animatedImage.Attribute("height"));
                 animatedImage.Remove();
@@ -741,12 +746,12 @@ namespace ImlxCioConverter
             {
                 // The first <img> becomes the output element, and the following images are nested
                 // inside it as frames; the source path moves from src into the element text, with
-                // "#xA;" newline marks removed.
+                // "&#xA;" newline marks removed.
                 var newEl = ia.Element("img");
                 newEl.Value = String.Empty;
                 if ((string)newEl.Attribute("src") != null)
                 {
-                    newEl.Value = ((string)newEl.Attribute("src")).Replace("#xA;", String.Empty);
+                    newEl.Value = ((string)newEl.Attribute("src")).Replace("%26#xA;", String.Empty);
                 }
                 if ((string)ia.Attribute("width") != null)
                 {
@@ -782,7 +787,7 @@ namespace ImlxCioConverter
                     img.Value = String.Empty;
                     if ((string)img.Attribute("src") != null)
                     {
-                        img.Value = ((string)img.Attribute("src")).Replace("#xA;", String.Empty);
+                        img.Value = ((string)img.Attribute("src")).Replace("%26#xA;", String.Empty);
                     }
                     img.SetAttributeValue("src", null);
 
@@ -814,7 +819,7 @@ namespace ImlxCioConverter
 
                 if (image.Attribute("data") != null)
                 {
-                    var base64 = ((string)image.Attribute("data")).Replace("#xA;", String.Empty);
+                    var base64 = ((string)image.Attribute("data")).Replace("%26#xA;", String.Empty);
                     // A data URI "data:image/png;base64,AAAA" gives mime "png" once the prefix
                     // and the ";" are stripped; an unknown type falls back to "jpg", and IndexOf
                     // returning -1 would make Substring throw.
@@ -881,9 +886,10 @@ namespace ImlxCioConverter
 
         }
         /// <summary>
-        /// This is static shared state, cleared by documentPropertyToHead at the start of each
-        /// conversion, so only concurrent conversions can see each other's font values.
+        /// This is kept per thread and made anew by documentPropertyToHead at the start of each
+        /// conversion, so no conversion sees another's font values.
         /// </summary>
-        public static Hashtable tempData = new Hashtable();
+        [ThreadStatic]
+        public static Hashtable tempData;
     }
 }

@@ -38,12 +38,17 @@ namespace ImlxCioConverter.Tests
 			string online, animation, offline;
 			Assert.True(Converter.ConvertToOnline(Offline(paragraph), out online, true, out animation).IsOK);
 			Assert.Contains("<cimg data=\"data:image/jpeg;base64,AAAA\" animeDataId=\"0\"", online);
+			Assert.Contains("<used_anime_id>0</used_anime_id>", online);
 			Assert.DoesNotContain("BBBB", online);
 			Assert.Equal("<ianimations><ianimation x-id=\"0\"><img src=\"AAAA\"></img><img src=\"BBBB\"></img><img src=\"CCCC\"></img></ianimation></ianimations>", animation);
 
 			Assert.True(Converter.ConvertToOffline(online, out offline, true, animation).IsOK);
 			Assert.Contains("<p>" + paragraph + "</p>", offline);
 			Assert.StartsWith("<InftyDocument version=\"3.2\">", offline);
+
+			Assert.True(Converter.ConvertToOffline(online, out offline, true, animation.Replace("BBBB", "BB&#xA;BB")).IsOK);
+			Assert.Contains("<p>" + paragraph + "</p>", offline);
+			Assert.Contains("<p>x<img filename=\"image.jpg\" read_text=\"\" width=\"30mm\" height=\"20mm\">AAAAA=</img></p>", ToOffline(online));
 		}
 
 		[Fact]
@@ -92,10 +97,18 @@ namespace ImlxCioConverter.Tests
 		[Fact]
 		public void OnlineImagesKeepTheirType()
 		{
-			string offline = ToOffline(Online("<cimg data=\"data:image/png;base64,iVBORw0KGgo=\" width=\"10\" height=\"5\"/>"
+			string offline = ToOffline(Online("<cimg data=\"data:image/png;base64,iVBOR&#xA;w0KGgo=\" width=\"10\" height=\"5\"/>"
 				+ "<cimg data=\"data:image/jpeg;base64,/9j/4AB\" width=\"10\" height=\"5\"/>"));
 			Assert.Contains("<img filename=\"image.png\" width=\"10mm\" height=\"5mm\">iVBORw0KGgo=</img>", offline);
 			Assert.Contains("<img filename=\"image.jpg\" width=\"10mm\" height=\"5mm\">/9j/4ABA=</img>", offline);
+		}
+
+		[Fact]
+		public void GroupsOfPlainTextWithoutBreakConvert()
+		{
+			string offline = ToOffline(Online("<ctable rowcount=\"1\" subcount=\"0\"><ctd><c>a</c></ctd></ctable>"
+				+ "<cruby ruby=\"r\"><g><c>b</c></g></cruby><deco bordertype=\"box-border-double\"><g><c>c</c></g></deco>"));
+			Assert.Contains("vert_align=\"center\"><p>a</p></cell></table><ruby><rt>r</rt><rb>b</rb></ruby><box style=\"double\">c</box>", offline);
 		}
 
 		[Fact]
@@ -110,6 +123,8 @@ namespace ImlxCioConverter.Tests
 		[InlineData("<munit entity=\"1\">leq</munit>", "<cn nt=\"2\">&leq;")]
 		[InlineData("<munit style=\"Cyrillic\" entity=\"1\">Ж</munit>", "<cn nt=\"2\">&ZHcy;")]
 		[InlineData("<munit entity=\"1\">overline<mlink type=\"under\"><munit>x</munit></mlink></munit>", "<top bs=\"&amp;OverBar;\"")]
+		[InlineData("<munit entity=\"1\">overline<mlink type=\"under\"><munit>x<mlink type=\"rsub\"><munit>i</munit></mlink></munit></mlink></munit>", "<top bs=\"&amp;OverBar;\"")]
+		[InlineData("<munit entity=\"1\">underline<mlink type=\"upper\"><munit>x<mlink type=\"rsub\"><munit>i</munit></mlink></munit></mlink></munit>", "<uline line=\"&amp;UnderBar;\"")]
 		[InlineData("<munit entity=\"1\">lim<mlink type=\"under\"><munit>x</munit></mlink></munit>", "<btm bs=\"lim\"")]
 		[InlineData("<munit entity=\"1\" style=\"big\">sum<mlink type=\"under\"><munit>i</munit></mlink><mlink type=\"upper\"><munit>n</munit></mlink></munit>", "<tpbtm bs=\"&amp;sum;\"")]
 		[InlineData("<munit entity=\"1\" style=\"big\">int<mlink type=\"rsub\"><munit>0</munit></mlink><mlink type=\"rsup\"><munit>1</munit></mlink></munit>", "<int bs=\"&amp;int;\"")]
@@ -130,6 +145,54 @@ namespace ImlxCioConverter.Tests
 			Assert.Contains("<c>&amp;tab;</c>", online);
 			Assert.True(Converter.ConvertToMblock(online, out mblock).IsOK);
 			Assert.Contains("<c>&amp;tab;</c>", mblock);
+		}
+
+		[Fact]
+		public void EachFractionKeepsItsOwnParts()
+		{
+			string mblock;
+			Assert.True(Converter.ConvertToMblock("<p><frac><g><frac><g><cn>a</cn><br/></g><g><cn>b</cn><br/></g></frac><br/></g><g><cn>c</cn><br/></g></frac>"
+				+ "<c>x</c><frac><g><cn>d</cn><br/></g><g><cn>e</cn><br/></g></frac></p>", out mblock).IsOK);
+			Assert.Contains("<munit entity=\"1\">frac<mlink type=\"upper\"><munit italic=\"1\">d</munit></mlink><mlink type=\"under\"><munit italic=\"1\">e</munit>",
+				XElement.Parse(mblock).ToString(SaveOptions.DisableFormatting));
+		}
+
+		[Fact]
+		public void CnWithHyphenInsideKeepsItsText()
+		{
+			string mblock;
+			Assert.True(Converter.ConvertToMblock("<p><cn>Co-x</cn></p>", out mblock).IsOK);
+			Assert.Contains(">Co-x</munit>", mblock);
+		}
+
+		[Fact]
+		public void ChemicalPositionsAndNestedSpansGoToMathml()
+		{
+			string online;
+			Assert.True(Converter.ConvertToMathml("<p><mblock type=\"chemical\"><munit>o</munit><munit entity=\"1\">hyphen</munit><munit>C</munit>"
+				+ "<munit>p</munit><munit entity=\"1\">hyphen</munit></mblock><mblock><span><munit>x</munit><span><munit>y</munit></span></span></mblock></p>", out online).IsOK);
+			Assert.Contains("<cn ut=\"\" nt=\"3\">o-", online);
+			Assert.Contains("<cn ut=\"\" nt=\"3\">p-", online);
+			Assert.DoesNotContain("hyphen", online);
+			Assert.DoesNotContain("span", online);
+		}
+
+		[Fact]
+		public void MultiCharacterTagsAreAllSplitIntoLiteralUnits()
+		{
+			var doc = XDocument.Parse("<p><mi>ab</mi><mi>cd</mi></p>");
+			MathmlToMblock.replace_mtag("mi", doc);
+			Assert.Equal("<p><munit italic=\"1\">a</munit><munit italic=\"1\">b</munit><munit italic=\"1\">c</munit><munit italic=\"1\">d</munit></p>",
+				doc.ToString(SaveOptions.DisableFormatting));
+		}
+
+		[Fact]
+		public void BoxInsideMblockBecomesDecoWithItsContent()
+		{
+			var doc = XDocument.Parse("<p><mblock style=\"double\"><box><cn nt=\"2\">x</cn></box></mblock></p>");
+			OfflineToOnline.convertBox(doc);
+			Assert.Equal("<p><deco bordertype=\"box-border-double\" nt=\"2\"><g nt=\"2\"><cn nt=\"2\">x</cn><br /></g></deco></p>",
+				doc.ToString(SaveOptions.DisableFormatting));
 		}
 	}
 }

@@ -9,7 +9,7 @@ namespace ImlxCioConverter.Tests
 		public void ImagesGoToSideFilesAndBack()
 		{
 			string docPath = ProgramTests.TempFile("doc.xml", string.Empty);
-			string doc = "<d><img filename=\"a.png\">iVBORw0KGgo=</img><cimg data=\"data:image/gif;base64,R0lGOD\"/></d>";
+			string doc = "<d><img filename=\"a.png\">iVBORw0KGgo=</img><cimg data=\"data:image/gif;base64,R0l&#xA;GOD\"/></d>";
 			string split, joined;
 			Images.splitImages(doc, docPath, out split);
 			Assert.Equal("<d>\n  <img filename=\"a.png\" x-content-id=\"0\"></img>\n  <cimg x-content-id=\"1\" />\n</d>", split.Replace("\r", ""));

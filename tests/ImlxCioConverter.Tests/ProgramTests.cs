@@ -44,6 +44,11 @@ namespace ImlxCioConverter.Tests
 			Assert.StartsWith("<InftyDocument version=\"3.2\">", offline);
 			Assert.Contains("<p>ab<mblock>", offline.Replace("\n", "").Replace(" ", ""));
 			Assert.Contains("<munit entity=\"1\">alpha</munit>", offline);
+
+			string twoExtensions = TempFile("doc.imlx.xml", xml);
+			Assert.Equal(0, Run(twoExtensions));
+			Assert.Equal(xml, File.ReadAllText(twoExtensions));
+			Assert.StartsWith("<InftyDocument version=\"3.2\">", File.ReadAllText(twoExtensions.Replace(".xml", ".imlx")));
 		}
 
 		[Fact]
