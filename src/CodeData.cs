@@ -19,7 +19,7 @@ namespace ImlxCioConverter
             csv.Configuration.RegisterClassMap<CodeMap>();
             // ToList reads all records at once, so the table is held in memory and later lookups
             // never go back to the file.
-            codeData = (IEnumerable<Code>)csv.GetRecords<Code>().ToList();
+            codeData = csv.GetRecords<Code>().ToList();
         }
 
         /// <summary>

@@ -70,7 +70,7 @@ namespace ImlxCioConverter
             // ancestors, or whose parent is "paragraph" or "p". Nested occurrences stay inside
             // their own enclosing formula.
             var confirmed_cn = doc.Descendants().Where(cn =>
-                names.Any(name => (XName)name == cn.Name)
+                names.Any(name => name == cn.Name)
                 && (cn.Ancestors().Count() < 2 || (cn.Parent.Name == "paragraph" || cn.Parent.Name == "p")));
             foreach (var expression in confirmed_cn.ToList())
             {
@@ -126,7 +126,6 @@ namespace ImlxCioConverter
         {
             int cnt = 0;
             bool isBold = false;
-            bool isRotate = false;
             if (src.Name.ToString() == "mi")    // 斜体になることが前提なら付加する
             {
                 cnt++;
@@ -824,13 +823,12 @@ namespace ImlxCioConverter
                 }
                 var openBracket = PatchClass.imlxArrayBorderTypeWithMathml((string)cmat.Attribute("openbracket"));
                 var closeBracket = PatchClass.imlxArrayBorderTypeWithMathml((string)cmat.Attribute("closebracket"));
-                var type = openBracket;
                 string rightpar = null;
                 // rightpar is set only when the closing bracket differs from the opening one and
                 // is not "empty". A null value leaves the attribute out.
                 if (closeBracket != "empty" && closeBracket != openBracket)
                     rightpar = closeBracket;
-                matcell.SetAttributeValue("type", type);
+                matcell.SetAttributeValue("type", openBracket);
                 matcell.SetAttributeValue("rightpar", rightpar);
                 // Adding null is ignored, so empty script groups produce no link.
                 matcell.Add(gscript1link);

@@ -216,8 +216,7 @@ namespace ImlxCioConverter
                     {
                         XElement newOne = new XElement("pre-g");
                         newOne.SetAttributeValue("index", i);
-                        IEnumerable<XElement> child = subscripts[i].Elements();
-                        newOne.Add(child);
+                        newOne.Add(subscripts[i].Elements());
                         subscripts[i].ReplaceWith(newOne);
                     }
                     else

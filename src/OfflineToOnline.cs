@@ -583,7 +583,6 @@ namespace ImlxCioConverter
       foreach (var node in animationNodes.ToList())
       {
         XElement newNode = new XElement("ianimation");
-        XElement insertBeforeElm = null;
         foreach (XElement childNode in node.Elements("img").ToList())
         {
           string src = childNode.Value.Replace("\n",string.Empty).Replace("%26;#xA;",string.Empty);
@@ -605,10 +604,9 @@ namespace ImlxCioConverter
         newTag.SetAttributeValue("x-animeDataId", dataId);
         readNode.SetAttributeValue("width", null);
         readNode.SetAttributeValue("height", null);
-        insertBeforeElm = node;
         // A copy of the first frame with size attributes kept is left in the text as the visible
         // image; the "ianimation" goes next to it.
-        insertBeforeElm.AddBeforeSelf(newTag);
+        node.AddBeforeSelf(newTag);
         readNode.Value = string.Empty;
         node.ReplaceWith(newNode);
 		    dataId++;

@@ -285,7 +285,7 @@ namespace ImlxCioConverter
         {
             // Only <c> elements with zero or one attribute are picked up here; elements with more
             // attributes stay as styled runs.
-            var characters = doc.Descendants("c").Where(tag => (int)tag.Attributes().Count() < 2).ToList();
+            var characters = doc.Descendants("c").Where(tag => tag.Attributes().Count() < 2).ToList();
 
             // 移動前に変換しておく
             foreach (var character in characters)
@@ -462,8 +462,7 @@ namespace ImlxCioConverter
                     var newEl = (object)tag.Value;
                     foreach (var style in currentStyles)
                     {
-                        var t = new XElement(style[3], newEl);
-                        newEl = t;
+                        newEl = new XElement(style[3], newEl);
                     }
                     tag.ReplaceWith(newEl);
                 }
