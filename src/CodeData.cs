@@ -106,10 +106,10 @@ namespace ImlxCioConverter
 
                 // Fallback for a single character: match it by its hex code point, so a bare
                 // character still resolves when no MathML form matched.
-                Code g = patched.Length == 1 ? codeData.FirstOrDefault(c => c.UnicodeCode == unicodeCharToHex(patched[0])) : null;
-                if (g != null && patched.Length == 1)
+                Code codePointMatch = patched.Length == 1 ? codeData.FirstOrDefault(c => c.UnicodeCode == unicodeCharToHex(patched[0])) : null;
+                if (codePointMatch != null && patched.Length == 1)
                 {
-                    return g.UnicodeStr;
+                    return codePointMatch.UnicodeStr;
                 }
             }
             else
@@ -123,10 +123,10 @@ namespace ImlxCioConverter
                     }
                 }
 
-                Code g = patched.Length == 1 ? codeData.FirstOrDefault(c => c.UnicodeCode == unicodeCharToHex(patched[0]) && c.CategoryID == categoryId) : null;
-                if (g != null && patched.Length == 1)
+                Code codePointMatch = patched.Length == 1 ? codeData.FirstOrDefault(c => c.UnicodeCode == unicodeCharToHex(patched[0]) && c.CategoryID == categoryId) : null;
+                if (codePointMatch != null && patched.Length == 1)
                 {
-                    return g.UnicodeStr;
+                    return codePointMatch.UnicodeStr;
                 }
             }
 

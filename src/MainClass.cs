@@ -41,24 +41,24 @@ namespace ImlxCioConverter
 			}
 
 			// Convert input data from file
-			string inputFormat= inputStream.ReadToEnd ();
+			string inputText= inputStream.ReadToEnd ();
 			inputStream.Close ();
 			string resultEncoded = string.Empty;
 			// The output path keeps the input's directory and base name, and the new extension is
 			// appended to it below.
 			string outputFilePath = Path.Combine (Path.GetDirectoryName (inputFilePath), Path.GetFileNameWithoutExtension (inputFilePath));
 
-			string stockedNumber = string.Empty;
+			string animations = string.Empty;
 
 			// The last extension decides, so "a.imlx.xml" goes the online-to-offline way and its
 			// output path never equals the input path.
 			if (inputFilePath.EndsWith (".imlx")) {
-				resultEncoded = OfflineToOnline.convert (inputFormat, false, out stockedNumber, true);
+				resultEncoded = OfflineToOnline.convert (inputText, false, out animations, true);
 				outputFilePath += ".xml";
 			}
 			else if (inputFilePath.EndsWith (".xml")) {
-				// stockedNumber is still empty here, because only the other branch fills it.
-				resultEncoded = OnlineToOffline.convert (inputFormat, false, stockedNumber, true);
+				// animations is still empty here, because only the other branch fills it.
+				resultEncoded = OnlineToOffline.convert (inputText, false, animations, true);
 				outputFilePath += ".imlx";
 			}
 			else {

@@ -135,8 +135,8 @@ namespace ImlxCioConverter
             // entity therefore never matches the one-letter test.
             string content = src.Nodes().First().ToString();
             Regex r = new Regex("^[a-zA-Z]$");
-            Match i = r.Match(content);
-            if (i.Success) { cnt++; }    // 一文字アルファベットを検出したら斜体フォントを付与
+            Match match = r.Match(content);
+            if (match.Success) { cnt++; }    // 一文字アルファベットを検出したら斜体フォントを付与
 
             if (src.Attribute("ut") != null) {			// textなら斜体から外す
 				cnt--;
@@ -305,12 +305,12 @@ namespace ImlxCioConverter
                 var lowerlink = new XElement("mlink");   // lower
                 lowerlink.SetAttributeValue("type", "under");
                 lowerlink.Add(lower);
-                var multscr = new XElement("munit");
-                multscr.SetAttributeValue("entity", 1);
-                multscr.Value = "frac";
-                multscr.Add(upperlink);
-                multscr.Add(lowerlink);
-                frac.ReplaceWith(multscr);
+                var fracUnit = new XElement("munit");
+                fracUnit.SetAttributeValue("entity", 1);
+                fracUnit.Value = "frac";
+                fracUnit.Add(upperlink);
+                fracUnit.Add(lowerlink);
+                frac.ReplaceWith(fracUnit);
                 run++;
             }
             // Recurses because fractions nested in moved content are detached copies that the
@@ -474,10 +474,10 @@ namespace ImlxCioConverter
                 else {
                     sqrtDataset = msqrt.Element("mrow");
                 }
-                var title = new XElement("munit");
-                title.SetAttributeValue("entity", 1);
-                title.SetAttributeValue("style", "big");
-                title.Value = "sqrt";
+                var sqrt = new XElement("munit");
+                sqrt.SetAttributeValue("entity", 1);
+                sqrt.SetAttributeValue("style", "big");
+                sqrt.Value = "sqrt";
                 // When more than one "mrow" is present, the last one is used as the root index
                 // (lsup). This count ignores the namespace, even when the namespaced path was
                 // taken.
@@ -487,13 +487,13 @@ namespace ImlxCioConverter
                     var lsuplink = new XElement("mlink");   // mroot
                     lsuplink.SetAttributeValue("type", "lsup");
                     lsuplink.Add(lsup);
-                    title.Add(lsuplink);
+                    sqrt.Add(lsuplink);
                 }
-                var suplink = new XElement("mlink");   // sup
-                suplink.SetAttributeValue("type", "under");
-                suplink.Add(sqrtDataset.Elements());
-                title.Add(suplink);
-                msqrt.ReplaceWith(title);
+                var underlink = new XElement("mlink");   // under
+                underlink.SetAttributeValue("type", "under");
+                underlink.Add(sqrtDataset.Elements());
+                sqrt.Add(underlink);
+                msqrt.ReplaceWith(sqrt);
             }
         }
 
@@ -502,10 +502,10 @@ namespace ImlxCioConverter
             var mroots = doc.Descendants("root");
             foreach (var mroot in mroots.ToList())
             {
-                var title = new XElement("munit");
-                title.SetAttributeValue("entity", 1);
-                title.SetAttributeValue("style", "big");
-                title.Value = "sqrt";
+                var sqrt = new XElement("munit");
+                sqrt.SetAttributeValue("entity", 1);
+                sqrt.SetAttributeValue("style", "big");
+                sqrt.Value = "sqrt";
                 // The "g" children are fixed by position: 0 is the radicand, 1 is the index
                 // (lsup), and 2 is the trailing superscript. The radicand link is always added.
                 var lsup = mroot.Elements("g").ElementAt(1).Elements().Where(e => e.Name != "br");
@@ -513,22 +513,22 @@ namespace ImlxCioConverter
                     var lsuplink = new XElement("mlink");   // mroot
                     lsuplink.SetAttributeValue("type", "lsup");
                     lsuplink.Add(lsup);
-                    title.Add(lsuplink);
+                    sqrt.Add(lsuplink);
                 }
                 var underOfDataset = mroot.Elements("g").ElementAt(0).Elements().Where(e => e.Name != "br");
-                var suplink = new XElement("mlink");   // sup
-                suplink.SetAttributeValue("type", "under");
-                suplink.Add(underOfDataset);
-                title.Add(suplink);
+                var underlink = new XElement("mlink");   // under
+                underlink.SetAttributeValue("type", "under");
+                underlink.Add(underOfDataset);
+                sqrt.Add(underlink);
                 var rsupOfDataset = mroot.Elements("g").ElementAt(2).Elements().Where(e => e.Name != "br");
                 if (rsupOfDataset.Count() > 0)
                 {
                     var rsuplink = new XElement("mlink");   // rsup
                     rsuplink.SetAttributeValue("type", "rsup");
                     rsuplink.Add(rsupOfDataset);
-                    title.Add(rsuplink);
+                    sqrt.Add(rsuplink);
                 }
-                mroot.ReplaceWith(title);
+                mroot.ReplaceWith(sqrt);
             }
         }
 
@@ -687,18 +687,18 @@ namespace ImlxCioConverter
             var btms = doc.Descendants("btm");
             foreach (var btm in btms.ToList())
             {
-                var overline = new XElement("munit");
+                var limunder = new XElement("munit");
                 // Same lookup as the overline but without a category. Only the first "g" is taken
                 // as the under part.
-                overline.Value = CodeData.Instance().imlNodataionWithMathml(((string)btm.Attribute("bs")).Replace("%26amp;", "&"), null);
-                if (overline.Value.Count() > 1)
-                    overline.SetAttributeValue("entity", 1);
+                limunder.Value = CodeData.Instance().imlNodataionWithMathml(((string)btm.Attribute("bs")).Replace("%26amp;", "&"), null);
+                if (limunder.Value.Count() > 1)
+                    limunder.SetAttributeValue("entity", 1);
                 var linkbtm = new XElement("mlink");
                 linkbtm.SetAttributeValue("type", "under");
                 var main = btm.Element("g").Elements().Where(tag => tag.Name != "br");
                 linkbtm.Add(main);
-                overline.Add(linkbtm);
-                btm.ReplaceWith(overline);
+                limunder.Add(linkbtm);
+                btm.ReplaceWith(limunder);
             }
         }
 

@@ -916,9 +916,9 @@ namespace ImlxCioConverter
         {
             // iml:    mi   cn   chemc
             // mathml: mi   cn   cn(chem)
-            int dd = 0;
-            if (dst.Name == "mi") dd--;
-            if (src.Attribute("italic") != null) dd++;
+            int slant = 0;
+            if (dst.Name == "mi") slant--;
+            if (src.Attribute("italic") != null) slant++;
             // Requires dst to already hold a first node. replace_munit always puts the text in
             // before calling this.
             string child_val = dst.Nodes().First().ToString();
@@ -926,14 +926,14 @@ namespace ImlxCioConverter
             Match m = reg.Match(child_val);
             if (m.Success == true)
             {
-                if (src.Attribute("italic") == null) dd--;
+                if (src.Attribute("italic") == null) slant--;
             }
-            if (src.Attribute("x-chemical") != null) dd--;
-            if (dd > 0) // 斜体
+            if (src.Attribute("x-chemical") != null) slant--;
+            if (slant > 0) // 斜体
             {
                 dst.SetAttributeValue("ital", String.Empty);
             }
-            if (dd < 0) // 立体
+            if (slant < 0) // 立体
             {
                 dst.SetAttributeValue("ut", String.Empty);
             }
@@ -943,16 +943,16 @@ namespace ImlxCioConverter
             }
             // mi mn cnの三種類の場合に考える
             Regex reg2 = new Regex("[a-zA-Z]");
-            // When dd is 0, any ut left from a target is cleared, but only if the text has no
+            // When slant is 0, any ut left from a target is cleared, but only if the text has no
             // Latin letter or contains an encoded entity.
-            if (dd == 0)
+            if (slant == 0)
             {
                 if (reg2.IsMatch(child_val) == false)
                 {
                     dst.SetAttributeValue("ut", null);
                 }
             }
-            if (dd == 0)
+            if (slant == 0)
             {
                 if (child_val.Contains("%26") == true)
                 {
@@ -961,7 +961,7 @@ namespace ImlxCioConverter
             }
             // Clears the ital set above when the text contains a Latin letter. So ital stays only
             // on text with no Latin letters.
-            if (dd > 0)
+            if (slant > 0)
             {
                 if (reg2.IsMatch(child_val) == true)
                 {
@@ -1001,13 +1001,13 @@ namespace ImlxCioConverter
 
                 // Bond names not in BONDS_STYLES fall back to this default entity. The value is
                 // plain text, so it is escaped again when serialized.
-                string width = "&amp;chembond1;";
+                string bondEntity = "&amp;chembond1;";
                 if (type != null)
                 {
-                    width = type[1];
+                    bondEntity = type[1];
                 }
                 
-                XElement chemicMath = new XElement("chemc", width);
+                XElement chemicMath = new XElement("chemc", bondEntity);
                 bond.ReplaceWith(chemicMath);
             }
         }

@@ -19,16 +19,16 @@ namespace ImlxCioConverter
       animations = string.Empty;
       if (anime)
       {
-        XDocument x2 = splitAnimations(xDoc);
+        XDocument animeDocument = splitAnimations(xDoc);
         // The debug flag only chooses indented or unindented output; the conversion is the same
         // either way.
         if (debug)
         {
-          animations = x2.ToString().Replace("%26", "&");
+          animations = animeDocument.ToString().Replace("%26", "&");
         }
         else
         {
-          animations = x2.ToString(SaveOptions.DisableFormatting).Replace("%26","&");
+          animations = animeDocument.ToString(SaveOptions.DisableFormatting).Replace("%26","&");
         }
       }
       if (debug)
@@ -70,8 +70,8 @@ namespace ImlxCioConverter
     public static string splitAnimationsExt(string document, out string animeString)
     {
       XDocument xDoc = XDocument.Parse(document.Replace("&", "%26"));
-      XDocument x2 = splitAnimations(xDoc);
-      animeString = x2.ToString().Replace("%26","&");
+      XDocument animeDocument = splitAnimations(xDoc);
+      animeString = animeDocument.ToString().Replace("%26","&");
       return xDoc.ToString().Replace("%26","&");
     }
 
@@ -382,10 +382,10 @@ namespace ImlxCioConverter
 
     public static void wrapInvisible(XDocument doc)
     {
-      var boxes = doc.Descendants("tex");
-      foreach (var box in boxes.ToList())
+      var texNodes = doc.Descendants("tex");
+      foreach (var texNode in texNodes.ToList())
       {
-        box.Remove();
+        texNode.Remove();
       }
     }
 
@@ -850,12 +850,12 @@ namespace ImlxCioConverter
       foreach (var texNode in texNodes.ToList())
       {
         XElement target = texNode;
-        var firstNode = target.Nodes();
+        var texContent = target.Nodes();
         if (target.Parent.Name == "mblock")
         {
           target = target.Parent;
         }
-        target.ReplaceWith(firstNode);
+        target.ReplaceWith(texContent);
       }
     }
   }
